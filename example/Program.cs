@@ -15,9 +15,9 @@ public static class Jogo
     };
 
     // Como o carregador: o plug-in num GameObject novo, que roda o Awake.
-    public static Plugin Carregar()
+    public static void Carregar()
     {
-        return new GameObject().AddComponent<Plugin>();
+        new GameObject().AddComponent<Plugin>();
     }
 
     public static ItemDrop.ItemData Item(string nome)
