@@ -309,7 +309,7 @@ namespace BomDeMurro
         private static float Folga()
         {
             float v = Janela.Value;
-            if (v > 0.45f) v = 0.22f;
+            if (v > 0.45f) v = 0.45f;
             if (v < 0.08f) v = 0.08f;
             return v;
         }

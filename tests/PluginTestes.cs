@@ -129,11 +129,12 @@ public class PluginTestes : IClassFixture<Carga>
     }
 
     [Fact]
-    public void Janela_acima_de_045_vale_022_e_abaixo_de_008_vale_008()
+    public void Janela_acima_de_045_vale_045_e_abaixo_de_008_vale_008()
     {
         Plugin.Janela.Value = 0.6f;
         Clicar(0f);
-        Assert.Equal("unarmed_attack0", Clicar(0.48f + 0.35f).m_attackAnimation);
+        Assert.Equal("unarmed_attack1", Clicar(0.48f + 0.4f).m_attackAnimation);
+        Assert.Equal("unarmed_attack0", Clicar(0.6f + 0.5f).m_attackAnimation);
         Plugin.Janela.Value = 0.01f;
         Assert.Equal("unarmed_attack1", Clicar(0.48f + 0.05f).m_attackAnimation);
     }
