@@ -145,12 +145,12 @@ namespace BomDeMurro
             // Example: bruto 10 against armor 20 gives sqrt(800) ≈ 28.3, and the hit is scaled by
             // about 2.83. With bruto 10 and armor 2, sqrt(80) ≈ 8.9, half of that is above 2, so
             // the result becomes 10 + 2 = 12, a scale of 1.2.
-            float final_ = (float)Math.Sqrt((double)(bruto * arm * 4f));
+            float final = (float)Math.Sqrt((double)(bruto * arm * 4f));
            
-            if (arm < final_ * 0.5f) final_ = bruto + arm;
+            if (arm < final * 0.5f) final = bruto + arm;
             // So mexe se de fato ia somar mais, e nunca diminui o dano.
-            if (final_ <= bruto) return;
-            hit.m_damage.Modify(final_ / bruto);
+            if (final <= bruto) return;
+            hit.m_damage.Modify(final / bruto);
         }
         private void LateUpdate()
         {
@@ -232,8 +232,8 @@ namespace BomDeMurro
                     a.ResetTrigger(GatilhosSoco[i]);
             }
             if (zanim != null) zanim.SetTrigger("unarmed_kick");
-            int mao = Animator.StringToHash("unarmed_kick");
-            if (a.HasState(0, mao)) a.CrossFadeInFixedTime(mao, 0.05f, 0);
+            int estadoChute = Animator.StringToHash("unarmed_kick");
+            if (a.HasState(0, estadoChute)) a.CrossFadeInFixedTime(estadoChute, 0.05f, 0);
         }
         /// <summary>
         /// Called from LateUpdate, after Unity has posed the bones for the frame, so the turn is
@@ -261,8 +261,8 @@ namespace BomDeMurro
             Transform canela = a.GetBoneTransform(HumanBodyBones.RightLowerLeg);
             if (canela != null)
             {
-                float portaral = Mathf.Lerp(75f, 6f, k);
-                canela.rotation = Quaternion.AngleAxis(-portaral, canela.right)
+                float dobra = Mathf.Lerp(75f, 6f, k);
+                canela.rotation = Quaternion.AngleAxis(-dobra, canela.right)
                     * canela.rotation;
             }
         }
