@@ -145,7 +145,7 @@ namespace BomDeMurro
             // Example: bruto 10 against armor 20 gives sqrt(800) ≈ 28.3, and the hit is scaled by
             // about 2.83. With bruto 10 and armor 2, sqrt(80) ≈ 8.9, half of that is above 2, so
             // the result becomes 10 + 2 = 12, a scale of 1.2.
-            float final = (float)Math.Sqrt((double)(bruto * arm * 4f));
+            float final = (float)Math.Sqrt(bruto * arm * 4f);
            
             if (arm < final * 0.5f) final = bruto + arm;
             // So mexe se de fato ia somar mais, e nunca diminui o dano.
@@ -255,7 +255,7 @@ namespace BomDeMurro
             float k = t * t * (3f - 2f * t);
             float angulo = Mathf.Lerp(-70f, 200f, k);
             // Uma inclinada para o lado no meio da varrida da sensacao de peso.
-            float inclinacao = Mathf.Sin(t * 3.14159f) * 48f;
+            float inclinacao = Mathf.Sin(t * Mathf.PI) * 48f;
             coxa.rotation = Quaternion.AngleAxis(angulo, Vector3.up)
                 * Quaternion.AngleAxis(-inclinacao, jogador.transform.right) * coxa.rotation;
             Transform canela = a.GetBoneTransform(HumanBodyBones.RightLowerLeg);

@@ -137,6 +137,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
+        public const float PI = (float)Math.PI;
+
         public static float Lerp(float a, float b, float t)
         {
             if (t < 0f) t = 0f;
