@@ -157,19 +157,19 @@ namespace BomDeMurro
             // Fraction of the spin done. With t = 0.5 the player faces 180 degrees past the look
             // direction.
             float t = (Time.time - giroComeca) / giroDuracao;
-            Quaternion boa = jogador.GetLookYaw();
+            Quaternion olhar = jogador.GetLookYaw();
             // At the end it snaps back to the look yaw, keeping the transform and rigidbody in
             // agreement.
             if (t >= 1f)
             {
                 giroDuracao = 0f;
-                jogador.transform.rotation = boa;
+                jogador.transform.rotation = olhar;
                 Rigidbody r1 = jogador.GetComponent<Rigidbody>();
-                if (r1 != null) r1.rotation = boa;
+                if (r1 != null) r1.rotation = olhar;
             }
             else
             {
-                Quaternion g = boa * Quaternion.Euler(0f, 360f * t, 0f);
+                Quaternion g = olhar * Quaternion.Euler(0f, 360f * t, 0f);
                 jogador.transform.rotation = g;
                 Rigidbody r2 = jogador.GetComponent<Rigidbody>();
                 if (r2 != null) r2.rotation = g;
@@ -247,15 +247,15 @@ namespace BomDeMurro
         {
             // Skill is turned into 0..1. At skill 50, step 3 deals 1.85 × 1.225 ≈ 2.27 times the
             // base damage.
-            float f = jogador.GetSkillLevel(Skills.SkillType.Unarmed) / 100f;
-            if (f < 0f) f = 0f;
-            if (f > 1f) f = 1f;
-            float gosto = Dano.Value;
-            if (gosto < 0f) gosto = 0f;
-            ataque.m_speedFactor = velBase * Vel[golpe] * (1f + (f * 0.10f));
+            float skill = jogador.GetSkillLevel(Skills.SkillType.Unarmed) / 100f;
+            if (skill < 0f) skill = 0f;
+            if (skill > 1f) skill = 1f;
+            float amp = Dano.Value;
+            if (amp < 0f) amp = 0f;
+            ataque.m_speedFactor = velBase * Vel[golpe] * (1f + (skill * 0.10f));
             ataque.m_speedFactorRotation = giroBase;
-            ataque.m_damageMultiplier = danoBase * DanoPasso[golpe] * (1f + (f * 0.45f)) * gosto;
-            ataque.m_forceMultiplier = forcaBase * Forca[golpe] * (1f + (f * 0.15f));
+            ataque.m_damageMultiplier = danoBase * DanoPasso[golpe] * (1f + (skill * 0.45f)) * amp;
+            ataque.m_forceMultiplier = forcaBase * Forca[golpe] * (1f + (skill * 0.15f));
             ataque.m_staggerMultiplier = tomboBase * Tombo[golpe];
             ataque.m_attackStamina = CustoDo(golpe);
             // Range and arc are scaled only when their bases exceed these thresholds. Otherwise
